@@ -75,8 +75,32 @@ namespace loggers
             set;
         }
 
+        /// <summary>
+        /// Appends the line to the log file and hands it to LogEvent's subscribers. The lock is
+        /// static, so instances that share a file never interleave; a full file is moved aside
+        /// under its name with the time appended before the next line begins a new one.
+        /// </summary>
         void WriteLog(string msg)
         {
+            lock (m_singltonHelper)
+            {
+                var file = new FileInfo(m_name);
+                if (file.Exists && file.Length >= MAX_LOG_LENGTH)
+                {
+                    if (m_StreamWriter != null)
+                        m_StreamWriter.Dispose();
+                    m_StreamWriter = null;
+                    File.Move(m_name, string.Format("{0}.{1:yyyyMMddHHmmssfff}", m_name, DateTime.Now));
+                }
+                if (m_StreamWriter == null)
+                {
+                    var stream = new FileStream(m_name, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete, BUFFER_SIZE);
+                    m_StreamWriter = new StreamWriter(stream, new System.Text.UTF8Encoding(false), BUFFER_SIZE);
+                }
+                m_StreamWriter.WriteLine(msg);
+                m_StreamWriter.Flush();
+            }
+            m_logevent.OnLogEvent(new LogEventArgs { msg = msg });
         }
 
         /// <summary>
