@@ -109,10 +109,9 @@ namespace loggers
         /// </summary>
         private static string FormatMsg(Loglevel level, string msg)
         {
-            // DateTime.Now is read twice, so the date and time can come from different moments
-            // around midnight.
-            var date = DateTime.Now.ToString("yyyy-MM-dd");
-            var time = DateTime.Now.ToString("HH:mm:ss.fff");
+            var now = DateTime.Now;
+            var date = now.ToString("yyyy-MM-dd");
+            var time = now.ToString("HH:mm:ss.fff");
             var format = string.Format("{0} {1} | [{2}] | {3}", date, time, level, msg);
 
             Trace.WriteLine(format);
